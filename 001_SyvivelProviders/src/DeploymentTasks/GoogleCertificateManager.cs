@@ -10,7 +10,7 @@ using Syvivel.Models;
 using Syvivel.Models.Config;
 using Syvivel.Models.Providers;
 using Syvivel.Providers.Deployment.Core.Shared;
-using Syvivel.Providers.Deployment.Core.Shared.GoogleCloud;
+using static Syvivel.Providers.Deployment.Core.Shared.GoogleCloud;
 
 namespace Syvivel.Providers.DeploymentTasks
 {

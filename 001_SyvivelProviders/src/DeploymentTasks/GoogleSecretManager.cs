@@ -17,7 +17,7 @@ namespace Syvivel.Providers.DeploymentTasks
     using Syvivel.Models.Config;
     using Syvivel.Models.Providers;
     using Syvivel.Providers.Deployment.Core.Shared;
-    using Syvivel.Providers.Deployment.Core.Shared.GoogleCloud;
+    using static Syvivel.Providers.Deployment.Core.Shared.GoogleCloud;
 
     /// <summary>
     /// Google Cloud Secret Manager deployment target, writes the issued certificate
@@ -70,7 +70,7 @@ namespace Syvivel.Providers.DeploymentTasks
                 new ProviderParameter { Key = "project_id", Name = "Project ID", IsRequired = false, IsCredential = false, Type = OptionType.String, Description = "(optional) Project of the secret, e.g. my-project-123456. Leave blank to use the project of the service account key." },
                 new ProviderParameter { Key = "secret_id", Name = "Secret ID", IsRequired = true, IsCredential = false, Type = OptionType.String, Description = "e.g. www-example-com-tls. A secret with this ID is created if there isn't one." },
                 new ProviderParameter { Key = "kms_key_name", Name = "KMS Key", IsRequired = false, IsCredential = false, Type = OptionType.String, Description = "(optional) Cloud KMS key to encrypt the secret with, used when the secret is created, e.g. projects/my-project/locations/global/keyRings/certs/cryptoKeys/certs. Leave blank for Google-managed encryption." },
-                new ProviderParameter { Key = "include_pfx", Name = "Include PFX", IsRequired = false, IsCredential = false, Type = OptionType.Bool, Value = "false", Description = "Also store the certificate as a base64 encoded PFX (PKCS#12) file in the 'pfx' field. It has the certificate's PFX password, if one is set." },
+                new ProviderParameter { Key = "include_pfx", Name = "Include PFX", IsRequired = false, IsCredential = false, Type = OptionType.Boolean, Value = "false", Description = "Also store the certificate as a base64 encoded PFX (PKCS#12) file in the 'pfx' field. It has the certificate's PFX password, if one is set." },
                 new ProviderParameter { Key = "api_endpoint", Name = "API Endpoint", IsRequired = false, IsCredential = false, Type = OptionType.String, Description = "(optional) Custom Secret Manager endpoint URL, such as a Private Service Connect endpoint. Leave blank to use https://secretmanager.googleapis.com." }
             }
         };

@@ -351,7 +351,7 @@ namespace Syvivel.Providers.DeploymentTasks
                     Name = "Allow Untrusted Firewall Certificate",
                     IsRequired = false,
                     IsCredential = false,
-                    Type = OptionType.Bool,
+                    Type = OptionType.Boolean,
                     Value = "false",
                     Description = "Connect even if the firewall management certificate is not trusted (e.g. the default self-signed certificate)."
                 }

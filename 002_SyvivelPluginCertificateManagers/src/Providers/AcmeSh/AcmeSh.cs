@@ -276,6 +276,24 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
             return statuses;
         }
 
+        private static readonly Regex LogLineDate = new(@"^\[\w{3} (?<date>\w{3} +\d{1,2} \d{2}:\d{2}:\d{2}) (?<zone>\S+) (?<year>\d{4})\]", RegexOptions.Compiled);
+
+        // acme.sh starts each log line with the date as `date` prints it, e.g.
+        // [Thu Dec 18 12:00:00 UTC 2026], in the zone of the machine it runs on
+        internal static DateTimeOffset? ParseLogLineDate(string line)
+        {
+            var match = LogLineDate.Match(line ?? "");
+            if (!match.Success ||
+                !DateTime.TryParseExact(Regex.Replace(match.Groups["date"].Value, " +", " ") + " " + match.Groups["year"].Value, "MMM d HH:mm:ss yyyy",
+                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
+            {
+                return null;
+            }
+
+            var offset = match.Groups["zone"].Value is "UTC" or "GMT" ? TimeSpan.Zero : TimeZoneInfo.Local.GetUtcOffset(date);
+            return new DateTimeOffset(date, offset);
+        }
+
         // an ECC certificate sits in a {domain}_ecc folder; when the RSA one for the same
         // domain sits beside it in its own {domain} folder, the ID has to tell the two apart
         internal static string ItemIdFor(string domain, DirectoryInfo? folder)

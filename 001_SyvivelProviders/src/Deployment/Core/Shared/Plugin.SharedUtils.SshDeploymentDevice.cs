@@ -3,7 +3,6 @@ using Syvivel.Providers.DeploymentTasks;
 using Syvivel.Shared.Core.Utils.PKI;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using SimpleImpersonation;
 
 namespace Syvivel.Providers.Deployment.Core.Shared
 {
