@@ -1,0 +1,27 @@
+// Starts one stand-in by hand: dotnet run --project stubs/StandIns -- <device> --port N [options]
+using Syvivel.StandIns;
+
+var options = new Dictionary<string, string>();
+for (var i = 1; i + 1 < args.Length; i += 2)
+{
+    options[args[i].TrimStart('-')] = args[i + 1];
+}
+
+var port = int.Parse(options.GetValueOrDefault("port", "8443"));
+var pem = options.GetValueOrDefault("cert-pem", "standin-cert.pem");
+
+var app = args.FirstOrDefault() switch
+{
+    "fortigate" => await new FortiGateStandIn(options.GetValueOrDefault("token", "fortigate-token")).Start(port, pem),
+    _ => null
+};
+
+if (app == null)
+{
+    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]");
+    return 2;
+}
+
+Console.WriteLine($"listening on https://127.0.0.1:{port}/, its certificate in {Path.GetFullPath(pem)}; Ctrl+C stops it");
+await app.WaitForShutdownAsync();
+return 0;
