@@ -13,12 +13,13 @@ var pem = options.GetValueOrDefault("cert-pem", "standin-cert.pem");
 var app = args.FirstOrDefault() switch
 {
     "fortigate" => await new FortiGateStandIn(options.GetValueOrDefault("token", "fortigate-token")).Start(port, pem),
+    "kemp" => await new KempStandIn(options.GetValueOrDefault("apikey", "kemp-api-key"), options.GetValueOrDefault("username", "bal"), options.GetValueOrDefault("password", "kemp-password")).Start(port, pem),
     _ => null
 };
 
 if (app == null)
 {
-    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]");
+    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]\n       kemp --port N [--apikey K] [--username U --password P] [--cert-pem FILE]");
     return 2;
 }
 
