@@ -17,12 +17,13 @@ var app = args.FirstOrDefault() switch
     "paloalto" => await new PaloAltoStandIn(options.GetValueOrDefault("username", "admin"), options.GetValueOrDefault("password", "panos-password")).Start(port, pem),
     "netscaler" => await new NetScalerStandIn(options.GetValueOrDefault("username", "nsroot"), options.GetValueOrDefault("password", "netscaler-password")).Start(port, pem),
     "f5" => await new F5BigIpStandIn(options.GetValueOrDefault("username", "admin"), options.GetValueOrDefault("password", "bigip-password")).Start(port, pem),
+    "sonicwall" => await new SonicWallStandIn(options.GetValueOrDefault("username", "admin"), options.GetValueOrDefault("password", "sonicwall-password")).Start(port, pem),
     _ => null
 };
 
 if (app == null)
 {
-    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]\n       kemp --port N [--apikey K] [--username U --password P] [--cert-pem FILE]\n       paloalto|netscaler|f5 --port N [--username U --password P] [--cert-pem FILE]");
+    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]\n       kemp --port N [--apikey K] [--username U --password P] [--cert-pem FILE]\n       paloalto|netscaler|f5|sonicwall --port N [--username U --password P] [--cert-pem FILE]");
     return 2;
 }
 
