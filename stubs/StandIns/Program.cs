@@ -20,12 +20,13 @@ var app = args.FirstOrDefault() switch
     "sonicwall" => await new SonicWallStandIn(options.GetValueOrDefault("username", "admin"), options.GetValueOrDefault("password", "sonicwall-password")).Start(port, pem),
     "conjur" => await new ConjurStandIn(options.GetValueOrDefault("account", "myorg"), options.GetValueOrDefault("login", "host/syvivel"), options.GetValueOrDefault("apikey", "conjur-api-key"),
         new[] { "certificate", "private_key", "chain", "fullchain", "pfx" }.Select(n => options.GetValueOrDefault("variable-path", "certs/www-example-com") + "/" + n)).Start(port, pem),
+    "kubernetes" => await new KubernetesStandIn(options.GetValueOrDefault("token", "kubernetes-token")).Start(port, pem),
     _ => null
 };
 
 if (app == null)
 {
-    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]\n       kemp --port N [--apikey K] [--username U --password P] [--cert-pem FILE]\n       paloalto|netscaler|f5|sonicwall --port N [--username U --password P] [--cert-pem FILE]\n       conjur --port N [--account A --login L --apikey K] [--variable-path P] [--cert-pem FILE]");
+    Console.Error.WriteLine("usage: fortigate --port N [--token T] [--cert-pem FILE]\n       kemp --port N [--apikey K] [--username U --password P] [--cert-pem FILE]\n       paloalto|netscaler|f5|sonicwall --port N [--username U --password P] [--cert-pem FILE]\n       conjur --port N [--account A --login L --apikey K] [--variable-path P] [--cert-pem FILE]\n       kubernetes --port N [--token T] [--cert-pem FILE (its CA)]");
     return 2;
 }
 

@@ -1,6 +1,7 @@
 // Stand-ins for devices and services the deployment tasks talk to: each one keeps in memory what the
 // task sends, answers later calls from it, and accepts only the credentials it was started with. Each
-// listens on 127.0.0.1 over HTTPS, with a self-signed certificate for 127.0.0.1/localhost made at start.
+// listens on 127.0.0.1 over HTTPS, with a self-signed certificate for 127.0.0.1/localhost made at start
+// (or one issued by a CA of its own).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -11,9 +12,10 @@ namespace Syvivel.StandIns
     {
         /// <summary>
         /// Starts a stand-in on 127.0.0.1:port, over HTTPS with a new self-signed certificate whose PEM is
-        /// written to certPemFile (when given). map adds the stand-in's endpoints.
+        /// written to certPemFile (when given), or with ownCa a certificate issued by a new CA of its own,
+        /// whose PEM is written instead. map adds the stand-in's endpoints.
         /// </summary>
-        public static async Task<WebApplication> Start(int port, string certPemFile, Action<WebApplication> map)
+        public static async Task<WebApplication> Start(int port, string certPemFile, Action<WebApplication> map, bool ownCa = false)
         {
             using var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -21,12 +23,27 @@ namespace Syvivel.StandIns
             san.AddDnsName("localhost");
             san.AddIpAddress(IPAddress.Loopback);
             request.CertificateExtensions.Add(san.Build());
-            using var selfSigned = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            var certificate = X509CertificateLoader.LoadPkcs12(selfSigned.Export(X509ContentType.Pfx), null);
+            X509Certificate2 ca = null;
+            X509Certificate2 serverCertificate;
+            if (ownCa)
+            {
+                using var caKey = RSA.Create(2048);
+                var caRequest = new CertificateRequest("CN=Stand-in CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddYears(2));
+                using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(12));
+                serverCertificate = issued.CopyWithPrivateKey(key);
+            }
+            else
+            {
+                serverCertificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            }
+
+            var certificate = X509CertificateLoader.LoadPkcs12(serverCertificate.Export(X509ContentType.Pfx), null);
 
             if (certPemFile != null)
             {
-                File.WriteAllText(certPemFile, certificate.ExportCertificatePem() + "\n");
+                File.WriteAllText(certPemFile, (ca ?? certificate).ExportCertificatePem() + "\n");
             }
 
             var builder = WebApplication.CreateSlimBuilder();
