@@ -13,10 +13,16 @@ namespace Syvivel.StandIns
         /// <summary>
         /// Starts a stand-in on 127.0.0.1:port, over HTTPS with a new self-signed certificate whose PEM is
         /// written to certPemFile (when given), or with ownCa a certificate issued by a new CA of its own,
-        /// whose PEM is written instead. map adds the stand-in's endpoints.
+        /// whose PEM is written instead. With plainHttp, it listens over HTTP and makes no certificate.
+        /// map adds the stand-in's endpoints.
         /// </summary>
-        public static async Task<WebApplication> Start(int port, string certPemFile, Action<WebApplication> map, bool ownCa = false)
+        public static async Task<WebApplication> Start(int port, string certPemFile, Action<WebApplication> map, bool ownCa = false, bool plainHttp = false)
         {
+            if (plainHttp)
+            {
+                return await Listen(o => { });
+            }
+
             using var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var san = new SubjectAlternativeNameBuilder();
@@ -46,13 +52,18 @@ namespace Syvivel.StandIns
                 File.WriteAllText(certPemFile, (ca ?? certificate).ExportCertificatePem() + "\n");
             }
 
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(certificate)));
-            var app = builder.Build();
-            map(app);
-            await app.StartAsync();
-            return app;
+            return await Listen(o => o.UseHttps(certificate));
+
+            async Task<WebApplication> Listen(Action<Microsoft.AspNetCore.Server.Kestrel.Core.ListenOptions> configure)
+            {
+                var builder = WebApplication.CreateSlimBuilder();
+                builder.Logging.ClearProviders();
+                builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, configure));
+                var app = builder.Build();
+                map(app);
+                await app.StartAsync();
+                return app;
+            }
         }
     }
 }
