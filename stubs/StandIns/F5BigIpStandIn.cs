@@ -65,16 +65,15 @@ namespace Syvivel.StandIns
 
             app.Use(async (context, next) =>
             {
+                bool signedIn;
                 lock (_lock)
                 {
-                    if (context.Request.Path != "/mgmt/shared/authn/login" && !Tokens.Contains(context.Request.Headers["X-F5-Auth-Token"].ToString()))
-                    {
-                        context.Response.StatusCode = 401;
-                    }
+                    signedIn = context.Request.Path == "/mgmt/shared/authn/login" || Tokens.Contains(context.Request.Headers["X-F5-Auth-Token"].ToString());
                 }
 
-                if (context.Response.StatusCode == 401)
+                if (!signedIn)
                 {
+                    context.Response.StatusCode = 401;
                     await context.Response.WriteAsJsonAsync(new { code = 401, message = "X-F5-Auth-Token does not exist." });
                     return;
                 }
@@ -209,13 +208,7 @@ namespace Syvivel.StandIns
             return null;
         }
 
-        private IResult Locked(Func<IResult> action)
-        {
-            lock (_lock)
-            {
-                return action();
-            }
-        }
+        private IResult Locked(Func<IResult> action) => StandIn.Locked(_lock, action);
 
         private static IResult Error(int code, string message) => Results.Json(new JsonObject { ["code"] = code, ["message"] = message }, statusCode: code);
     }

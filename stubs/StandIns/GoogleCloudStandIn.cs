@@ -258,13 +258,7 @@ namespace Syvivel.StandIns
             }
         }
 
-        private IResult Locked(Func<IResult> action)
-        {
-            lock (_lock)
-            {
-                return action();
-            }
-        }
+        private IResult Locked(Func<IResult> action) => StandIn.Locked(_lock, action);
 
         private static IResult Json(JsonObject body) => Results.Text(body.ToJsonString(), "application/json");
 

@@ -182,13 +182,7 @@ namespace Syvivel.StandIns
             return parent[name] as JsonObject ?? (JsonObject)(parent[name] = new JsonObject());
         }
 
-        private IResult Locked(Func<IResult> action)
-        {
-            lock (_lock)
-            {
-                return action();
-            }
-        }
+        private IResult Locked(Func<IResult> action) => StandIn.Locked(_lock, action);
 
         private static IResult Forbidden(string verb, string resource, string name) =>
             Result(Status(403, "Forbidden", $"{resource} \"{name}\" is forbidden: the token may not {verb} resource \"{resource}\""));

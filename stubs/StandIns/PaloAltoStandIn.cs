@@ -34,8 +34,8 @@ namespace Syvivel.StandIns
         /// <summary>Commit jobs by id: the administrators whose changes they committed.</summary>
         public Dictionary<int, string> Jobs { get; } = new();
 
-        /// <summary>Uncommitted changes: the candidate entry and the administrator who made it.</summary>
-        private readonly Dictionary<string, string> _pending = new();
+        /// <summary>The candidate entries not yet committed, all made by the one administrator.</summary>
+        private readonly HashSet<string> _pending = new();
 
         public Task<WebApplication> Start(int port, string certPemFile = null) => StandIn.Start(port, certPemFile, app =>
         {
@@ -111,24 +111,24 @@ namespace Syvivel.StandIns
 
             var location = Location(vsys, name);
             Candidate[location] = (certPem, keyPem);
-            _pending[location] = _username;
+            _pending.Add(location);
             return Success(new XElement("result", "Successfully imported " + name + " into candidate configuration"));
         }
 
         private IResult Commit(string cmd)
         {
             var admins = XElement.Parse(cmd ?? "<commit/>").Descendants("admin").Elements("member").Select(m => m.Value).ToList();
-            var changes = _pending.Where(p => admins.Count == 0 || admins.Contains(p.Value)).Select(p => p.Key).ToList();
-            if (changes.Count == 0)
+            if (_pending.Count == 0 || admins.Count > 0 && !admins.Contains(_username))
             {
                 return Success(new XElement("msg", "There are no changes to commit."));
             }
 
-            foreach (var location in changes)
+            foreach (var location in _pending)
             {
                 Running[location] = Candidate[location];
-                _pending.Remove(location);
             }
+
+            _pending.Clear();
 
             var id = Jobs.Count + 1;
             Jobs[id] = string.Join(",", admins);

@@ -185,13 +185,7 @@ namespace Syvivel.StandIns
             return Ok(null);
         });
 
-        private IResult Locked(Func<IResult> action)
-        {
-            lock (_lock)
-            {
-                return action();
-            }
-        }
+        private IResult Locked(Func<IResult> action) => StandIn.Locked(_lock, action);
 
         private static JsonObject Status(bool success, string message) => new()
         {

@@ -10,6 +10,15 @@ namespace Syvivel.StandIns
 {
     public static class StandIn
     {
+        /// <summary>Runs action holding gate: a stand-in's state is shared by the requests it serves at once.</summary>
+        public static IResult Locked(object gate, Func<IResult> action)
+        {
+            lock (gate)
+            {
+                return action();
+            }
+        }
+
         /// <summary>
         /// Starts a stand-in on 127.0.0.1:port, over HTTPS with a new self-signed certificate whose PEM is
         /// written to certPemFile (when given), or with ownCa a certificate issued by a new CA of its own,
