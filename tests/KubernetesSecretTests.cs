@@ -54,6 +54,7 @@ namespace Syvivel.Tests
             await using var _ = app;
             await TestDeployment.Run(new KubernetesSecret(), TestDeployment.MakePfx("www.example.com"), Settings, credentials);
             var renewed = TestDeployment.MakePfx("www.example.com");
+            await Task.Delay(1100); // restartedAt is down to the second, and the same value rolls out nothing
 
             var results = await TestDeployment.Run(new KubernetesSecret(), renewed, Settings, credentials);
             var again = await TestDeployment.Run(new KubernetesSecret(), renewed, Settings, credentials);
