@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 using Syvivel.Models;
@@ -38,26 +37,18 @@ namespace Syvivel.Providers.CertificateManagers
         public abstract Task<string> ResolveLogPath();
         public abstract Task<bool> IsPresent();
 
-        /// <summary>Records the PEM certificate's path, thumbprint, validity and domain names on the item.</summary>
+        /// <summary>Records the PEM certificate's path, thumbprint, expiry and domain names on the item.</summary>
         protected void PopulateManagedCertificateFromFile(ILogger logger, ManagedCertificate managedCert, FileInfo certFile)
         {
-            try
-            {
-                using var cert = X509Certificate2.CreateFromPem(File.ReadAllText(certFile.FullName));
+            using var cert = X509Certificate2.CreateFromPem(File.ReadAllText(certFile.FullName));
 
-                managedCert.CertificatePath = certFile.FullName;
-                managedCert.CertificateThumbprintHash = cert.Thumbprint;
-                managedCert.DateStart = new DateTimeOffset(cert.NotBefore.ToUniversalTime());
-                managedCert.DateExpiry = new DateTimeOffset(cert.NotAfter.ToUniversalTime());
+            managedCert.CertificatePath = certFile.FullName;
+            managedCert.CertificateThumbprintHash = cert.Thumbprint;
+            managedCert.DateExpiry = new DateTimeOffset(cert.NotAfter.ToUniversalTime());
 
-                var domains = new List<string> { cert.GetNameInfo(X509NameType.SimpleName, false) };
-                domains.AddRange(cert.Extensions.OfType<X509SubjectAlternativeNameExtension>().SelectMany(s => s.EnumerateDnsNames()));
-                managedCert.Domains = domains.Where(d => !string.IsNullOrEmpty(d)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            }
-            catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException or ArgumentException)
-            {
-                SetCertificateUnreadable(logger, managedCert, certFile.FullName);
-            }
+            var domains = new List<string> { cert.GetNameInfo(X509NameType.SimpleName, false) };
+            domains.AddRange(cert.Extensions.OfType<X509SubjectAlternativeNameExtension>().SelectMany(s => s.EnumerateDnsNames()));
+            managedCert.Domains = domains.Where(d => !string.IsNullOrEmpty(d)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>Marks the item as failed, as its certificate file can't be read.</summary>

@@ -111,10 +111,6 @@ namespace Syvivel.Models.Config
     /// <summary>A setting of a deployment task, as the user entered it.</summary>
     public class ProviderParameterSetting
     {
-        public ProviderParameterSetting()
-        {
-        }
-
         public ProviderParameterSetting(string key, string value)
         {
             Key = key;

@@ -35,7 +35,6 @@ namespace Syvivel.Models
         public string CertificatePfxPassword { get; set; }
 
         public string CertificateThumbprintHash { get; set; }
-        public DateTimeOffset? DateStart { get; set; }
         public DateTimeOffset? DateExpiry { get; set; }
 
         /// <summary>The domain names of the certificate, primary first.</summary>

@@ -89,6 +89,16 @@ namespace Syvivel.Tests
         }
 
         [Fact]
+        public async Task NothingInstalledOrReloaded_GivesNoExportTaskButANote()
+        {
+            var (acme, _, plan) = await Plan("Le_Webroot='/var/www'\n");
+            using var _ = acme;
+
+            Assert.Empty(plan!.DeploymentTasks);
+            Assert.Contains(plan.Notes, n => n.Contains("--install-cert"));
+        }
+
+        [Fact]
         public async Task EccKey_MapsToItsKeyType()
         {
             var (acme, _, plan) = await Plan("Le_Webroot='/var/www'\n", ecc: true);

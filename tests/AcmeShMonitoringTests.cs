@@ -66,6 +66,20 @@ namespace Syvivel.Tests
         }
 
         [Fact]
+        public async Task CertificateFileHoldingNoCertificate_LeavesTheItemOutThoughTheLogSaysRenewed()
+        {
+            using var acme = new AcmeShFolder();
+            acme.AddDomain("www.example.com");
+            var folder = acme.AddDomain("bad.example.com");
+            File.WriteAllText(Path.Combine(folder, "bad.example.com.cer"), "not a certificate\n");
+            acme.Log("[Thu Dec 17 10:00:00 UTC 2026] Renewing: 'bad.example.com'", "[Thu Dec 17 10:00:09 UTC 2026] Your cert is in: /root/.acme.sh/bad.example.com/bad.example.com.cer");
+
+            var items = await acme.Tool().GetManagedCertificates();
+
+            Assert.Equal(new[] { "www.example.com" }, items.Select(i => i.Name));
+        }
+
+        [Fact]
         public async Task DisableThenRestore_RenamesTheConfAndBack()
         {
             using var acme = new AcmeShFolder();

@@ -39,7 +39,6 @@ namespace Amazon.CertificateManager
             {
                 var parameters = new EndpointParameters();
                 parameters["Region"] = config.RegionEndpoint?.SystemName;
-                parameters["UseFIPS"] = config.UseFIPSEndpoint;
                 parameters["Endpoint"] = config.ServiceURL;
                 return parameters;
             }
@@ -47,7 +46,7 @@ namespace Amazon.CertificateManager
             public Endpoint ResolveEndpoint(EndpointParameters parameters) =>
                 parameters["Endpoint"] is string url
                     ? new Endpoint(url)
-                    : new Endpoint($"https://acm{((bool)parameters["UseFIPS"] ? "-fips" : "")}.{parameters["Region"] ?? throw new AmazonClientException("No region is set for ACM.")}.amazonaws.com");
+                    : new Endpoint($"https://acm.{parameters["Region"] ?? throw new AmazonClientException("No region is set for ACM.")}.amazonaws.com");
         }
     }
 

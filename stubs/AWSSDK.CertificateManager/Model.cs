@@ -21,9 +21,7 @@ namespace Amazon.CertificateManager
 
     public class CertificateType : ConstantClass
     {
-        public static readonly CertificateType AMAZON_ISSUED = new CertificateType("AMAZON_ISSUED");
         public static readonly CertificateType IMPORTED = new CertificateType("IMPORTED");
-        public static readonly CertificateType PRIVATE = new CertificateType("PRIVATE");
 
         public CertificateType(string value) : base(value)
         {

@@ -37,7 +37,8 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
             {
                 if (output.Kind == SourceOutputKinds.Files)
                 {
-                    plan.DeploymentTasks.Add(Task(description, MigrationCatalogue.TaskCertificateExport, output.SourceName, output.Settings, output.SecretSettings));
+                    if (output.Settings.Count > 0)
+                        plan.DeploymentTasks.Add(Task(description, MigrationCatalogue.TaskCertificateExport, output.SourceName, output.Settings, output.SecretSettings));
                 }
                 else
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,7 +20,7 @@ namespace Syvivel.Providers.Deployment.Core.Shared
     /// </summary>
     public static class Aws
     {
-        private static readonly Regex RegionName = new(@"^[a-z]{2}(-[a-z]+)+-[0-9]{1,2}$", RegexOptions.Compiled);
+        private static readonly Regex RegionName = new(@"^[a-z]{2,}(-[a-z]+)+-[0-9]{1,2}$", RegexOptions.Compiled);
 
         /// <summary>The values of the AWS access key credential.</summary>
         public sealed record AccessKey(string AccessKeyId, string SecretAccessKey, bool UseAssumeRole, string RoleArn, string RoleSessionName, string ExternalId);
@@ -148,8 +147,7 @@ namespace Syvivel.Providers.Deployment.Core.Shared
         public static string DescribeError(AmazonServiceException exception, string[] permissions)
         {
             var message = (exception.Message ?? exception.ErrorCode ?? "").TrimEnd('.');
-            var denied = exception.StatusCode == HttpStatusCode.Forbidden
-                || exception.ErrorCode is "AccessDenied" or "AccessDeniedException" or "UnauthorizedOperation";
+            var denied = exception.ErrorCode is "AccessDenied" or "AccessDeniedException" or "UnauthorizedOperation";
 
             return denied
                 ? $"access denied ({message}). The access key, or the role it assumes, needs the {string.Join(", ", permissions)} permissions."

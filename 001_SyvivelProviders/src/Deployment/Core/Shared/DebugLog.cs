@@ -74,7 +74,7 @@ namespace Syvivel.Providers.Deployment.Core.Shared
 
             log?.Debug("{Prefix}: refused the server certificate {Certificate:l}: {Errors}{ChainStatus:l}{Detail:l}",
                 prefix,
-                certificate == null ? "(none)" : Describe(certificate),
+                Describe(certificate),
                 errors,
                 chainStatus?.Count > 0 ? " (" + string.Join("; ", chainStatus) + ")" : "",
                 detail == null ? "" : ", " + detail);
