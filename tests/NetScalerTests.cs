@@ -62,11 +62,13 @@ namespace Syvivel.Tests
             var pfx = TestDeployment.MakePfx("www.example.com");
             await TestDeployment.Run(new NetScaler(), pfx, settings, Admin);
             var link = device.CertKeys["www_example_com"].LinkCertKeyName;
+            var before = device.Calls.Count;
 
             var results = await TestDeployment.Run(new NetScaler(), pfx, settings, Admin);
 
             Assert.DoesNotContain(results, r => !r.IsSuccess || r.IsWarning);
-            Assert.Equal(2, device.CertKeys.Count);
+            // the pair's own files and the pair are replaced; the issuer's file and pair are not sent again, nor relinked
+            Assert.Equal(new[] { "systemfile", "systemfile", "sslcertkey update", "nsconfig save" }, device.Calls.Skip(before));
             Assert.Equal(link, device.CertKeys["www_example_com"].LinkCertKeyName);
         }
 

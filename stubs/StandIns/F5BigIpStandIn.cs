@@ -60,7 +60,7 @@ namespace Syvivel.StandIns
                     Tokens.Add(token);
                 }
 
-                return Results.Json(new JsonObject { ["username"] = _username, ["token"] = new JsonObject { ["token"] = token, ["timeout"] = 1200 } });
+                return Results.Json(new JsonObject { ["token"] = new JsonObject { ["token"] = token } });
             });
 
             app.Use(async (context, next) =>
@@ -94,13 +94,13 @@ namespace Syvivel.StandIns
                 return Locked(() =>
                 {
                     Uploads[file] = text;
-                    return Results.Json(new JsonObject { ["localFilePath"] = UploadFolder + "/" + file, ["totalByteCount"] = text.Length, ["remainingByteCount"] = 0 });
+                    return Results.Json(new JsonObject());
                 });
             });
 
             app.MapGet("/mgmt/tm/sys/file/{type}/{fullName}", (string type, string fullName) => Locked(() =>
                 fullName.StartsWith("~Common~") && Files.ContainsKey(type + "/" + fullName[8..])
-                    ? Results.Json(new JsonObject { ["name"] = fullName[8..], ["partition"] = "Common", ["fullPath"] = "/Common/" + fullName[8..] })
+                    ? Results.Json(new JsonObject())
                     : Error(404, $"01020036:3: The requested {type} file object (/Common/{fullName.Replace("~Common~", "")}) was not found.")));
 
             app.MapPost("/mgmt/tm/sys/file/{type}", (string type, JsonObject body, HttpRequest request) =>
@@ -113,7 +113,7 @@ namespace Syvivel.StandIns
             {
                 var id = DateTime.UtcNow.Ticks.ToString();
                 _transactions[id] = new List<Command>();
-                return Results.Json(new JsonObject { ["transId"] = long.Parse(id), ["state"] = "STARTED" });
+                return Results.Json(new JsonObject { ["transId"] = long.Parse(id) });
             }));
 
             app.MapMethods("/mgmt/tm/transaction/{id}", new[] { "PATCH" }, (string id, JsonObject body) => Locked(() =>
@@ -125,7 +125,7 @@ namespace Syvivel.StandIns
 
                 var failure = Apply(commands);
                 return failure == null
-                    ? Results.Json(new JsonObject { ["transId"] = long.Parse(id), ["state"] = "COMPLETED" })
+                    ? Results.Json(new JsonObject { ["state"] = "COMPLETED" })
                     : Error(400, "transaction failed:" + failure);
             }));
 
@@ -135,14 +135,14 @@ namespace Syvivel.StandIns
             {
                 var path = (string)body["utilCmdArgs"] ?? "";
                 return path.StartsWith(UploadFolder + "/") && Uploads.Remove(path[(UploadFolder.Length + 1)..])
-                    ? Results.Json(new JsonObject { ["command"] = "run", ["utilCmdArgs"] = path })
+                    ? Results.Json(new JsonObject())
                     : Error(400, $"rm: cannot remove '{path}': No such file or directory");
             }));
 
-            app.MapPost("/mgmt/tm/sys/config", (JsonObject body) => Locked(() =>
+            app.MapPost("/mgmt/tm/sys/config", () => Locked(() =>
             {
                 Saved = new Dictionary<string, string>(Files);
-                return Results.Json(new JsonObject { ["command"] = "save" });
+                return Results.Json(new JsonObject());
             }));
 
             app.MapPost("/mgmt/tm/cm", (JsonObject body) => Locked(() =>
@@ -154,22 +154,14 @@ namespace Syvivel.StandIns
                 }
 
                 Synced.Add(group);
-                return Results.Json(new JsonObject { ["command"] = "run", ["utilCmdArgs"] = body["utilCmdArgs"]?.ToString() });
+                return Results.Json(new JsonObject());
             }));
         });
 
         private IResult Queue(HttpRequest request, Command command) => Locked(() =>
         {
-            var transaction = request.Headers["X-F5-REST-Coordination-Id"].ToString();
-            if (!_transactions.TryGetValue(transaction, out var commands))
-            {
-                // outside a transaction, a command is applied at once
-                var failure = Apply(new List<Command> { command });
-                return failure == null ? Results.Json(new JsonObject { ["name"] = command.Name }) : Error(400, failure);
-            }
-
-            commands.Add(command);
-            return Results.Json(new JsonObject { ["name"] = command.Name, ["partition"] = "Common", ["sourcePath"] = command.SourcePath });
+            _transactions[request.Headers["X-F5-REST-Coordination-Id"].ToString()].Add(command);
+            return Results.Json(new JsonObject());
         });
 
         /// <summary>Applies the commands together, or returns why not and changes nothing.</summary>

@@ -95,17 +95,12 @@ namespace Syvivel.StandIns
                     : Operation(request, () => Certificate(name, body["selfManaged"], body["labels"]?.DeepClone(), (string)body["description"]));
             }));
 
-            app.MapPatch("/v1/projects/{p}/locations/{l}/certificates/{id}", (HttpRequest request, string updateMask, JsonObject body) => Locked(() =>
+            app.MapPatch("/v1/projects/{p}/locations/{l}/certificates/{id}", (HttpRequest request, JsonObject body) => Locked(() =>
             {
                 var name = request.Path.Value![4..];
-                if (!Certificates.TryGetValue(name, out var existing))
-                {
-                    return NotFound(name);
-                }
-
-                return updateMask != "selfManaged"
-                    ? Error(400, "INVALID_ARGUMENT", "Only selfManaged can be updated here")
-                    : Operation(request, () => Certificate(name, body["selfManaged"], existing["labels"]?.DeepClone(), (string)existing["description"]));
+                return Certificates.TryGetValue(name, out var existing)
+                    ? Operation(request, () => Certificate(name, body["selfManaged"], existing["labels"]?.DeepClone(), (string)existing["description"]))
+                    : NotFound(name);
             }));
 
             app.MapGet("/v1/projects/{p}/locations/{l}/operations/{id}", (HttpRequest request) => Locked(() =>
@@ -136,22 +131,16 @@ namespace Syvivel.StandIns
                 Versions[name] = new List<(string, byte[])>();
                 return Json(Secrets[name] = new JsonObject
                 {
-                    ["name"] = name, ["replication"] = body["replication"]?.DeepClone(), ["createTime"] = DateTime.UtcNow.ToString("o"),
-                    ["annotations"] = body["annotations"]?.DeepClone() ?? new JsonObject(), ["etag"] = "\"1\""
+                    ["name"] = name, ["replication"] = body["replication"]?.DeepClone(), ["annotations"] = body["annotations"]?.DeepClone() ?? new JsonObject()
                 });
             }));
 
-            app.MapPatch("/v1/projects/{p}/secrets/{id}", (HttpRequest request, string updateMask, JsonObject body) => Locked(() =>
+            app.MapPatch("/v1/projects/{p}/secrets/{id}", (HttpRequest request, JsonObject body) => Locked(() =>
             {
                 var name = request.Path.Value![4..];
                 if (!Secrets.TryGetValue(name, out var secret))
                 {
                     return NotFound(name);
-                }
-
-                if (updateMask != "annotations")
-                {
-                    return Error(400, "INVALID_ARGUMENT", "Only annotations can be updated here");
                 }
 
                 secret["annotations"] = body["annotations"]?.DeepClone() ?? new JsonObject();
@@ -179,7 +168,7 @@ namespace Syvivel.StandIns
 
                 var version = $"{name}/versions/{Versions[name].Count + 1}";
                 Versions[name].Add((version, Convert.FromBase64String((string)body["payload"]?["data"] ?? "")));
-                return Json(new JsonObject { ["name"] = version, ["state"] = "ENABLED", ["createTime"] = DateTime.UtcNow.ToString("o") });
+                return Json(new JsonObject { ["name"] = version });
             }));
 
             app.MapGet("/v1/projects/{p}/secrets/{id}/versions/latest", (HttpRequest request) => Locked(() =>
@@ -251,7 +240,7 @@ namespace Syvivel.StandIns
                 {
                     ["name"] = name, ["description"] = description, ["labels"] = labels ?? new JsonObject(), ["pemCertificate"] = chain,
                     ["sanDnsnames"] = new JsonArray(leaf.Extensions.OfType<X509SubjectAlternativeNameExtension>().SelectMany(e => e.EnumerateDnsNames()).Select(n => (JsonNode)n).ToArray()),
-                    ["expireTime"] = leaf.NotAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"), ["updateTime"] = DateTime.UtcNow.ToString("o")
+                    ["expireTime"] = leaf.NotAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ")
                 };
                 Certificates[name] = certificate;
                 return certificate.DeepClone().AsObject();

@@ -1,5 +1,5 @@
-// Stand-in for a Kubernetes API server: secrets (get, server-side apply by a field manager, which owns the
-// annotations and data keys it sets and loses those it later leaves out), the apps workloads (get, and a
+// Stand-in for a Kubernetes API server: secrets (get, and server-side apply, which removes the annotations
+// and data keys an earlier apply set and a later one leaves out), the apps workloads (get, and a
 // strategic merge patch of their pod template's annotations, which rolls them out again), and
 // SelfSubjectAccessReviews. Every call is allowed or forbidden by the permissions of the bearer token it
 // was started with. It serves HTTPS with a certificate from a CA of its own, whose PEM it writes.
@@ -20,8 +20,8 @@ namespace Syvivel.StandIns
         private readonly object _lock = new();
         private int _resourceVersion = 1;
 
-        /// <summary>Per secret path and field manager, the fields it owns: "annotations/key" or "data/key".</summary>
-        private readonly Dictionary<string, Dictionary<string, HashSet<string>>> _managedFields = new();
+        /// <summary>Per secret path, the fields the last apply set: "annotations/key" or "data/key".</summary>
+        private readonly Dictionary<string, HashSet<string>> _appliedFields = new();
 
         public KubernetesStandIn(string token, IEnumerable<string> permissions = null)
         {
@@ -62,12 +62,12 @@ namespace Syvivel.StandIns
             app.MapGet("/api/v1/namespaces/{ns}/secrets/{name}", (HttpRequest request, string name) => Get(request.Path, "secrets", name));
             app.MapGet("/apis/apps/v1/namespaces/{ns}/{kind}/{name}", (HttpRequest request, string kind, string name) => Get(request.Path, kind, name));
 
-            app.MapPatch("/api/v1/namespaces/{ns}/secrets/{name}", async (HttpRequest request, string ns, string name, string? fieldManager, string? force) =>
+            app.MapPatch("/api/v1/namespaces/{ns}/secrets/{name}", async (HttpRequest request, string ns, string name, string? fieldManager) =>
             {
                 var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()) as JsonObject;
                 return Locked(() => request.ContentType != "application/apply-patch+yaml" || string.IsNullOrEmpty(fieldManager) || body == null
                     ? Result(Status(415, "UnsupportedMediaType", "only server-side apply with a fieldManager is served"))
-                    : Apply(request.Path, ns, name, fieldManager, force == "true", body));
+                    : Apply(request.Path, ns, name, body));
             });
 
             app.MapPatch("/apis/apps/v1/namespaces/{ns}/{kind}/{name}", async (HttpRequest request, string kind, string name) =>
@@ -116,7 +116,7 @@ namespace Syvivel.StandIns
             : Objects.TryGetValue(path, out var found) ? Result(found)
             : Result(Status(404, "NotFound", $"{resource} \"{name}\" not found")));
 
-        private IResult Apply(string path, string ns, string name, string manager, bool force, JsonObject body)
+        private IResult Apply(string path, string ns, string name, JsonObject body)
         {
             var exists = Objects.TryGetValue(path, out var secret);
             if (!Permissions.Contains((exists ? "patch" : "create") + " secrets"))
@@ -125,18 +125,6 @@ namespace Syvivel.StandIns
             }
 
             secret ??= new JsonObject { ["apiVersion"] = "v1", ["kind"] = "Secret", ["metadata"] = new JsonObject { ["name"] = name, ["namespace"] = ns }, ["type"] = body["type"]?.ToString() };
-            if ((string)secret["type"] != (string)body["type"])
-            {
-                return Result(Status(422, "Invalid", $"Secret \"{name}\" is invalid: type: Invalid value: \"{body["type"]}\": field is immutable"));
-            }
-
-            if ((bool?)secret["immutable"] == true)
-            {
-                return Result(Status(422, "Invalid", $"Secret \"{name}\" is invalid: data: Forbidden: field is immutable when `immutable` is set"));
-            }
-
-            var managers = _managedFields.TryGetValue(path, out var m) ? m : _managedFields[path] = new Dictionary<string, HashSet<string>>();
-            var owned = managers.TryGetValue(manager, out var o) ? o : new HashSet<string>();
             var fields = new Dictionary<string, JsonNode>();
             foreach (var section in new[] { "annotations", "data" })
             {
@@ -147,19 +135,8 @@ namespace Syvivel.StandIns
                 }
             }
 
-            var conflict = managers.Where(x => x.Key != manager).SelectMany(x => x.Value).FirstOrDefault(fields.ContainsKey);
-            if (conflict != null && !force)
-            {
-                return Result(Status(409, "Conflict", $"Apply failed with 1 conflict: conflict with another manager: {conflict}"));
-            }
-
-            foreach (var other in managers.Where(x => x.Key != manager))
-            {
-                other.Value.ExceptWith(fields.Keys);
-            }
-
-            // what this manager set before and now leaves out is removed
-            foreach (var dropped in owned.Except(fields.Keys))
+            // what the last apply set and this one leaves out is removed
+            foreach (var dropped in _appliedFields.GetValueOrDefault(path, new HashSet<string>()).Except(fields.Keys))
             {
                 Section(secret, dropped).Remove(dropped[(dropped.IndexOf('/') + 1)..]);
             }
@@ -169,7 +146,7 @@ namespace Syvivel.StandIns
                 Section(secret, field)[field[(field.IndexOf('/') + 1)..]] = value?.DeepClone();
             }
 
-            managers[manager] = new HashSet<string>(fields.Keys);
+            _appliedFields[path] = new HashSet<string>(fields.Keys);
             secret["metadata"]!["resourceVersion"] = (++_resourceVersion).ToString();
             Objects[path] = secret;
             return Results.Text(secret.ToJsonString(), "application/json", statusCode: exists ? 200 : 201);

@@ -33,6 +33,9 @@ namespace Syvivel.StandIns
 
         public Dictionary<string, CertKey> CertKeys { get; } = new();
 
+        /// <summary>The configuration calls made, in order: the resource and any action, e.g. "sslcertkey link".</summary>
+        public List<string> Calls { get; } = new();
+
         /// <summary>The certificate-key pairs as last saved, with their files and links.</summary>
         public Dictionary<string, (string Cert, string Key, string LinkCertKeyName)> Saved { get; private set; } = new();
 
@@ -59,7 +62,7 @@ namespace Syvivel.StandIns
                         ["sslcertkey"] = new JsonArray(CertKeys.Select(c => (JsonNode)new JsonObject
                         {
                             ["certkey"] = c.Key, ["cert"] = SslFolder + "/" + c.Value.Cert, ["key"] = c.Value.Key == null ? null : SslFolder + "/" + c.Value.Key,
-                            ["inform"] = "PEM", ["linkcertkeyname"] = c.Value.LinkCertKeyName
+                            ["linkcertkeyname"] = c.Value.LinkCertKeyName
                         }).ToArray())
                     });
                 }
@@ -70,6 +73,7 @@ namespace Syvivel.StandIns
                 var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())?[resource] as JsonObject ?? new JsonObject();
                 lock (_lock)
                 {
+                    Calls.Add(action == null ? resource : resource + " " + action);
                     return (resource, action) switch
                     {
                         ("systemfile", null) => Upload(body),

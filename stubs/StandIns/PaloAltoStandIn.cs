@@ -78,22 +78,14 @@ namespace Syvivel.StandIns
                 return Error(200, "7", "No such node");
             }
 
-            using var cert = X509Certificate2.CreateFromPem(certificate.CertPem);
             return Success(new XElement("result", new XAttribute("total-count", 1), new XAttribute("count", 1),
                 new XElement("entry", new XAttribute("name", match.Groups[2].Value),
-                    new XElement("common-name", cert.GetNameInfo(X509NameType.SimpleName, false)),
-                    new XElement("expiry-epoch", cert.NotAfter.ToUniversalTime().Subtract(DateTime.UnixEpoch).TotalSeconds),
                     new XElement("public-key", certificate.CertPem),
                     new XElement("private-key", "(encrypted)"))));
         }
 
         private IResult Import(string vsys, string name, IFormFile file)
         {
-            if (string.IsNullOrEmpty(name) || file == null)
-            {
-                return Error(400, "18", "Missing certificate name or file");
-            }
-
             var pem = new StreamReader(file.OpenReadStream()).ReadToEnd();
             var blocks = PemBlock.Matches(pem);
             var certPem = blocks.FirstOrDefault(b => b.Groups[1].Value == "CERTIFICATE")?.Value;

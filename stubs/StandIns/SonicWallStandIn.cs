@@ -79,12 +79,8 @@ namespace Syvivel.StandIns
                 return Ok(null);
             }));
 
-            app.MapGet("/api/sonicos/reporting/certificates", () => Locked(() => Results.Text(new JsonArray(Certificates.Select(c => (JsonNode)new JsonObject
-            {
-                ["certificate"] = c.Key,
-                ["type"] = c.Value == "" ? "built-in" : "local",
-                ["subject"] = c.Value == "" ? "CN=SonicWall" : X509Certificate2.CreateFromPem(c.Value).Subject
-            }).ToArray()).ToJsonString(), "application/json")));
+            app.MapGet("/api/sonicos/reporting/certificates", () => Locked(() => Results.Text(new JsonArray(Certificates.Keys
+                .Select(name => (JsonNode)new JsonObject { ["certificate"] = name }).ToArray()).ToJsonString(), "application/json")));
 
             app.MapGet("/api/sonicos/administration/global", () => Locked(() => Ok(new JsonObject
             {
