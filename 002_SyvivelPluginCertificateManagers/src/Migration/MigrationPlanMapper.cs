@@ -37,8 +37,11 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
             {
                 if (output.Kind == SourceOutputKinds.Files)
                 {
+                    // an output with no files to write becomes no task; the source notes why
                     if (output.Settings.Count > 0)
+                    {
                         plan.DeploymentTasks.Add(Task(description, MigrationCatalogue.TaskCertificateExport, output.SourceName, output.Settings, output.SecretSettings));
+                    }
                 }
                 else
                 {
