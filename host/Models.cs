@@ -1,5 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-
 namespace Syvivel.Models
 {
     public enum ManagedCertificateType

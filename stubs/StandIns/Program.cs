@@ -9,6 +9,7 @@ for (var i = 1; i + 1 < args.Length; i += 2)
 
 var port = int.Parse(options.GetValueOrDefault("port", "8443"));
 var pem = options.GetValueOrDefault("cert-pem", "standin-cert.pem");
+var keyFile = options.GetValueOrDefault("key-file", "standin-key.json");
 
 var app = args.FirstOrDefault() switch
 {
@@ -32,7 +33,7 @@ if (app == null)
 }
 
 Console.WriteLine(args[0] == "google"
-    ? $"listening on http://127.0.0.1:{port}/, the service account key in {Path.GetFullPath(options.GetValueOrDefault("key-file", "standin-key.json"))}; Ctrl+C stops it"
+    ? $"listening on http://127.0.0.1:{port}/, the service account key in {Path.GetFullPath(keyFile)}; Ctrl+C stops it"
     : $"listening on https://127.0.0.1:{port}/, its certificate in {Path.GetFullPath(pem)}; Ctrl+C stops it");
 await app.WaitForShutdownAsync();
 return 0;
@@ -43,6 +44,6 @@ async Task<WebApplication> StartGoogleCloud()
     var project = options.GetValueOrDefault("project", "my-project-123456");
     var email = options.GetValueOrDefault("client-email", $"deployer@{project}.iam.gserviceaccount.com");
     var (keyJson, publicKeyPem) = GoogleCloudStandIn.NewServiceAccountKey(project, email, $"http://127.0.0.1:{port}/token");
-    File.WriteAllText(options.GetValueOrDefault("key-file", "standin-key.json"), keyJson);
+    File.WriteAllText(keyFile, keyJson);
     return await new GoogleCloudStandIn(project, email, publicKeyPem).Start(port);
 }
