@@ -65,6 +65,9 @@ namespace Syvivel.Tests
 
         public void Log(params string[] lines) => File.AppendAllLines(Path.Combine(Root, "acme.sh.log"), lines);
 
+        /// <summary>A log line's date, as acme.sh writes it, the given minutes ago.</summary>
+        public static string LogDate(int minutesAgo) => DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("ddd MMM d HH:mm:ss 'UTC' yyyy", System.Globalization.CultureInfo.InvariantCulture);
+
         /// <summary>The acme.sh certificate manager, started on this folder as the host starts it.</summary>
         public AcmeSh Tool()
         {

@@ -10,7 +10,7 @@ namespace Syvivel.Tests
         {
             using var acme = new AcmeShFolder();
             acme.AddDomain("www.example.com");
-            acme.Log("[Thu Dec 17 10:00:00 UTC 2026] Renewing: 'www.example.com'", "[Thu Dec 17 10:00:09 UTC 2026] Your cert is in: /root/.acme.sh/www.example.com/www.example.com.cer");
+            acme.Log($"[{AcmeShFolder.LogDate(60)}] Renewing: 'www.example.com'", $"[{AcmeShFolder.LogDate(59)}] Your cert is in: /root/.acme.sh/www.example.com/www.example.com.cer");
 
             var item = await acme.Item("www.example.com");
             var cert = acme.Certificates["www.example.com"];
@@ -41,10 +41,10 @@ namespace Syvivel.Tests
             using var acme = new AcmeShFolder();
             acme.AddDomain("www.example.com");
             acme.Log(
-                "[Wed Dec 16 10:00:00 UTC 2026] Renewing: 'www.example.com'",
-                "[Wed Dec 16 10:00:30 UTC 2026] Error renewing www.example.com, stopped retrying.",
-                "[Thu Dec 17 10:00:00 UTC 2026] Renewing: 'www.example.com'",
-                "[Thu Dec 17 10:00:30 UTC 2026] Timeout reaching the CA, stopped retrying.");
+                $"[{AcmeShFolder.LogDate(120)}] Renewing: 'www.example.com'",
+                $"[{AcmeShFolder.LogDate(119)}] Error renewing www.example.com, stopped retrying.",
+                $"[{AcmeShFolder.LogDate(60)}] Renewing: 'www.example.com'",
+                $"[{AcmeShFolder.LogDate(59)}] Timeout reaching the CA, stopped retrying.");
 
             var item = await acme.Item("www.example.com");
 
@@ -72,7 +72,7 @@ namespace Syvivel.Tests
             acme.AddDomain("www.example.com");
             var folder = acme.AddDomain("bad.example.com");
             File.WriteAllText(Path.Combine(folder, "bad.example.com.cer"), "not a certificate\n");
-            acme.Log("[Thu Dec 17 10:00:00 UTC 2026] Renewing: 'bad.example.com'", "[Thu Dec 17 10:00:09 UTC 2026] Your cert is in: /root/.acme.sh/bad.example.com/bad.example.com.cer");
+            acme.Log($"[{AcmeShFolder.LogDate(60)}] Renewing: 'bad.example.com'", $"[{AcmeShFolder.LogDate(59)}] Your cert is in: /root/.acme.sh/bad.example.com/bad.example.com.cer");
 
             var items = await acme.Tool().GetManagedCertificates();
 

@@ -112,8 +112,9 @@ if ($process.ExitCode -ne 0) {{ throw ""$command exited with code $($process.Exi
             else
             {
                 path = pathWithoutExtension + ".sh";
-                // `exec` is what gives the shell's own exit code to the caller instead of reporting success
-                content.Append($"#!/bin/sh\n# {SingleLine(header)}\nIDENTIFIER=\"${{1#\\*.}}\"\nRECORD=\"$2\"\nVALUE=\"$3\"\n");
+                // `exec` is what gives the shell's own exit code to the caller instead of reporting success;
+                // the variables are exported and the arguments passed on, as the Windows hook's command gets them
+                content.Append($"#!/bin/sh\n# {SingleLine(header)}\nIDENTIFIER=\"${{1#\\*.}}\"\nRECORD=\"$2\"\nVALUE=\"$3\"\nexport IDENTIFIER RECORD VALUE\n");
                 foreach ((string name, string value) in environment)
                 {
                     // Double quotes let $IDENTIFIER, $RECORD and $VALUE in a value expand from the
@@ -122,7 +123,7 @@ if ($process.ExitCode -ne 0) {{ throw ""$command exited with code $($process.Exi
                 }
                 // Each ' becomes '\'' to close the quote, add a literal quote and reopen. For
                 // example, echo 'a' becomes 'echo '\''a'\'''.
-                content.Append($"exec /bin/sh -c '{command.Replace("'", "'\\''")}'\n");
+                content.Append($"exec /bin/sh -c '{command.Replace("'", "'\\''")}' sh \"$@\"\n");
             }
             File.WriteAllText(path, content.ToString());
             if (!OperatingSystem.IsWindows())

@@ -154,7 +154,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                 }
 
             }
-            catch (IOException exp)
+            catch (Exception exp) when (exp is IOException or UnauthorizedAccessException)
             {
                 _logger?.LogError("Monitoring Agent for acme.sh: failed to read one or more files from {settingsPath} - process may not have the required permissions: {exp}", _settingsPath, exp);
             }
@@ -273,7 +273,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                 _logger?.LogError($"acme.sh: Error reading log files: {exp}");
             }
 
-            return statuses;
+            return statuses.Where(l => l.StatusDate >= searchStart).ToList();
         }
 
         private static readonly Regex LogLineDate = new(@"^\[\w{3} (?<date>\w{3} +\d{1,2} \d{2}:\d{2}:\d{2}) (?<zone>\S+) (?<year>\d{4})\]", RegexOptions.Compiled);
