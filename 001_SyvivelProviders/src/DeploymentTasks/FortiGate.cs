@@ -472,7 +472,7 @@ namespace Syvivel.Providers.DeploymentTasks
                 JsonNode value;
                 if (ReadAttribute(current.Body, reference.Attribute) is JsonArray list)
                 {
-                    value = new JsonArray(list.Select(i => (JsonNode)new JsonObject
+                    value = new JsonArray(list.Select(i => new JsonObject
                     {
                         ["name"] = Names(i).Contains(reference.Certificate) ? newName : Names(i).FirstOrDefault()
                     }).ToArray());
@@ -561,23 +561,23 @@ namespace Syvivel.Providers.DeploymentTasks
                     throw new FortiOsApiException($"access denied ({(int)response.StatusCode}). Check the API token, that the REST API administrator's trusted hosts include this computer, and that its admin profile allows reading and changing the configuration.");
                 }
 
-                if (parsed is not JsonObject body2)
+                if (parsed is not JsonObject responseBody)
                 {
                     throw new FortiOsApiException($"unexpected response to '{path}' (HTTP {(int)response.StatusCode}). Check the FortiGate Address is the management address, including the admin HTTPS port.");
                 }
 
-                int? errorCode = int.TryParse(body2["error"]?.ToString(), out var code) ? code : (int?)null;
-                var success = response.IsSuccessStatusCode && body2["status"]?.ToString() != "error";
+                int? errorCode = int.TryParse(responseBody["error"]?.ToString(), out var code) ? code : null;
+                var success = response.IsSuccessStatusCode && responseBody["status"]?.ToString() != "error";
 
                 if (success)
                 {
-                    return new FortiOsResult(true, null, null, body2);
+                    return new FortiOsResult(true, null, null, responseBody);
                 }
 
-                var message = body2["cli_error"]?.ToString()?.Trim();
+                var message = responseBody["cli_error"]?.ToString()?.Trim();
                 if (string.IsNullOrEmpty(message))
                 {
-                    message = body2["message"]?.ToString()?.Trim();
+                    message = responseBody["message"]?.ToString()?.Trim();
                 }
 
                 var result = (string.IsNullOrEmpty(message) ? $"HTTP {(int)response.StatusCode}" : message) + (errorCode != null ? $" (error {errorCode})" : "");
@@ -586,7 +586,7 @@ namespace Syvivel.Providers.DeploymentTasks
                     _log?.Debug("{Prefix}: {Path:l} returned an error: {Error:l}", LogPrefix, path, result);
                 }
 
-                return new FortiOsResult(false, errorCode, result, body2);
+                return new FortiOsResult(false, errorCode, result, responseBody);
             }
 
             public void Dispose()

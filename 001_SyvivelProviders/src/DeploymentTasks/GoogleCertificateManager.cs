@@ -79,14 +79,14 @@ namespace Syvivel.Providers.DeploymentTasks
 
         public async Task<List<ActionResult>> Execute(DeploymentTaskExecutionParams execParams)
         {
-            var testResults = await Validate(execParams);
+            var validationResults = await Validate(execParams);
 
             // In preview, Validate has already appended the Deploy(apply: false) results, so these
             // results are returned as they are.
-            if (execParams.IsPreviewOnly || testResults.Any(r => r.IsSuccess == false))
+            if (execParams.IsPreviewOnly || validationResults.Any(r => r.IsSuccess == false))
             {
                 // only test
-                return testResults;
+                return validationResults;
             }
 
             return await Deploy(execParams, apply: true);

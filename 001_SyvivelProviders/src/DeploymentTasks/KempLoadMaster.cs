@@ -130,7 +130,7 @@ namespace Syvivel.Providers.DeploymentTasks
 
             var certAndKeyPem = hasCertificate ? certResult.Result.KeyPem + certResult.Result.CertPem : null;
             var intermediates = (certResult.Result?.Intermediates ?? new List<DeviceCaCertificate>())
-                .Select(i => ("syvivel-ca-" + i.Thumbprint, i.Subject, i.Pem)).ToList();
+                .Select(i => (Name: "syvivel-ca-" + i.Thumbprint, i.Subject, i.Pem)).ToList();
 
             var signIn = SignIn.FromCredentials(execParams.Credentials);
             var client = new LoadMasterClient(uri, signIn, allowInvalidTls, log);
@@ -142,10 +142,10 @@ namespace Syvivel.Providers.DeploymentTasks
                 var existingCerts = await client.ListNames("listcert", cancellationToken);
                 var existingIntermediates = await client.ListNames("listintermediate", cancellationToken);
                 var replace = existingCerts.Contains(certName, System.StringComparer.OrdinalIgnoreCase);
-                var missingIntermediates = intermediates.Where(i => !existingIntermediates.Contains(i.Item1, System.StringComparer.OrdinalIgnoreCase)).ToList();
+                var missingIntermediates = intermediates.Where(i => !existingIntermediates.Contains(i.Name, System.StringComparer.OrdinalIgnoreCase)).ToList();
 
                 log?.Debug("{Prefix}: found {Count} certificates, '{CertName:l}' {Decision:l}", LogPrefix, existingCerts.Count, certName, replace ? "exists and will be replaced" : "not found and will be added");
-                log?.Debug("{Prefix}: found {Count} intermediate certificates, missing: {Missing:l}", LogPrefix, existingIntermediates.Count, missingIntermediates.Any() ? string.Join(", ", missingIntermediates.Select(i => $"'{i.Item2}' ({i.Item1})")) : "none");
+                log?.Debug("{Prefix}: found {Count} intermediate certificates, missing: {Missing:l}", LogPrefix, existingIntermediates.Count, missingIntermediates.Any() ? string.Join(", ", missingIntermediates.Select(i => $"'{i.Subject}' ({i.Name})")) : "none");
 
                 if (!apply)
                 {
@@ -160,7 +160,7 @@ namespace Syvivel.Providers.DeploymentTasks
                         message.Append(replace ? $"Would replace certificate '{certName}'" : $"Would add new certificate '{certName}'");
                         if (missingIntermediates.Any())
                         {
-                            message.Append($" and add {missingIntermediates.Count} intermediate certificate(s): {string.Join(", ", missingIntermediates.Select(i => i.Item2))}");
+                            message.Append($" and add {missingIntermediates.Count} intermediate certificate(s): {string.Join(", ", missingIntermediates.Select(i => i.Subject))}");
                         }
                         message.Append('.');
                     }
@@ -171,14 +171,14 @@ namespace Syvivel.Providers.DeploymentTasks
 
                 foreach (var intermediate in missingIntermediates)
                 {
-                    log?.Information($"Kemp LoadMaster: adding intermediate certificate {intermediate.Item2} as '{intermediate.Item1}'");
+                    log?.Information($"Kemp LoadMaster: adding intermediate certificate {intermediate.Subject} as '{intermediate.Name}'");
 
-                    var response = await client.Post("addintermediate", new Dictionary<string, string> { { "cert", intermediate.Item1 } }, intermediate.Item3, cancellationToken);
-                    log?.Debug("{Prefix}: adding intermediate certificate '{Name:l}' {Outcome:l}", LogPrefix, intermediate.Item1, response.Success ? "succeeded" : "failed: " + response.Error);
+                    var response = await client.Post("addintermediate", new Dictionary<string, string> { { "cert", intermediate.Name } }, intermediate.Pem, cancellationToken);
+                    log?.Debug("{Prefix}: adding intermediate certificate '{Name:l}' {Outcome:l}", LogPrefix, intermediate.Name, response.Success ? "succeeded" : "failed: " + response.Error);
 
                     if (!response.Success)
                     {
-                        var failureReason = $"Kemp LoadMaster: could not add intermediate certificate {intermediate.Item2}: {response.Error}";
+                        var failureReason = $"Kemp LoadMaster: could not add intermediate certificate {intermediate.Subject}: {response.Error}";
                         log?.Warning(failureReason);
                         results.Add(new ActionResult(failureReason, true) { IsWarning = true });
                     }
@@ -224,12 +224,12 @@ namespace Syvivel.Providers.DeploymentTasks
 
         private static (string address, System.Uri uri, string certName, bool allowInvalidTls) GetSettings(DeploymentTaskExecutionParams execParams)
         {
-            var params1 = execParams.Settings.Parameters;
+            var parameters = execParams.Settings.Parameters;
 
-            var address = params1.FirstOrDefault(c => c.Key == "lm_address")?.Value?.Trim();
-            var certName = params1.FirstOrDefault(c => c.Key == "cert_name")?.Value?.Trim();
+            var address = parameters.FirstOrDefault(c => c.Key == "lm_address")?.Value?.Trim();
+            var certName = parameters.FirstOrDefault(c => c.Key == "cert_name")?.Value?.Trim();
 
-            _ = bool.TryParse(params1.FirstOrDefault(c => c.Key == "allow_invalid_tls")?.Value, out var allowInvalidTls);
+            _ = bool.TryParse(parameters.FirstOrDefault(c => c.Key == "allow_invalid_tls")?.Value, out var allowInvalidTls);
 
             return (address, NetworkDevice.ParseAddress(address), certName, allowInvalidTls);
         }

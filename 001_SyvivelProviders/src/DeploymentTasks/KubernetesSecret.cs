@@ -313,7 +313,7 @@ namespace Syvivel.Providers.DeploymentTasks
                         log?.Debug("{Prefix}: found secret {Secret:l}: type {Type:l}, immutable: {Immutable:l}, resource version {ResourceVersion:l}, data keys: {Keys:l}, annotations: {Annotations:l}",
                             LogPrefix, secretRef, (string)secret["type"], secret["immutable"]?.ToJsonString() ?? "false",
                             (string)secret["metadata"]?["resourceVersion"],
-                            (secret["data"] as JsonObject) is JsonObject data ? string.Join(", ", data.Select(d => d.Key)) : "none",
+                            secret["data"] is JsonObject data ? string.Join(", ", data.Select(d => d.Key)) : "none",
                             annotations == null ? "none" : string.Join(", ", annotations.Where(a => a.Key.StartsWith("selnovio.com/") || a.Key.StartsWith("cert-manager.io/") || a.Key.StartsWith("meta.helm.sh/")).Select(a => a.Key + "=" + a.Value?.ToJsonString())));
 
                         // Refuse anything that would fail on the write, or that another system would undo.
@@ -384,7 +384,7 @@ namespace Syvivel.Providers.DeploymentTasks
                             }
                         }
 
-                        var denials = new List<(string verb, string group, string resource, string name, string display)>();
+                        var reviews = new List<(string verb, string group, string resource, string name, string display)>();
 
                         // The create check is needed only when there is no secret. The apply is
                         // always sent as a PATCH, so patch is always checked.
@@ -392,19 +392,19 @@ namespace Syvivel.Providers.DeploymentTasks
                         {
                             // The service account needs to be able to create the secret itself,
                             // even though the secret to be created doesn't exist yet.
-                            denials.Add(("create", "", "secrets", settings.SecretName, "secret " + settings.SecretName));
+                            reviews.Add(("create", "", "secrets", settings.SecretName, "secret " + settings.SecretName));
                         }
 
-                        denials.Add(("patch", "", "secrets", settings.SecretName, "secret " + settings.SecretName));
+                        reviews.Add(("patch", "", "secrets", settings.SecretName, "secret " + settings.SecretName));
 
                         foreach (var workload in settings.Workloads)
                         {
                             // The apps group resource is the kind plus "s", e.g. statefulset gives
                             // statefulsets, the same as in WorkloadPath.
-                            denials.Add(("patch", "apps", workload.Kind + "s", workload.Name, workload.Display));
+                            reviews.Add(("patch", "apps", workload.Kind + "s", workload.Name, workload.Display));
                         }
 
-                        foreach (var (verb, group, resource, name, display) in denials)
+                        foreach (var (verb, group, resource, name, display) in reviews)
                         {
                             var allowed = await api.IsAllowed(verb, group, resource, settings.Namespace, name, cancellationToken);
 

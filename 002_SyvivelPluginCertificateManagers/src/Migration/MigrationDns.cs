@@ -19,7 +19,7 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
             Func<string, string> addFileSecret,
             Func<string, string> describeAmbient)
         {
-            validation.Kind = "dns";
+            validation.Kind = SourceValidationKinds.Dns;
             validation.DnsProvider = alias.Key;
             validation.SourceName = MigrationCatalogue.GetDnsProvider(alias.Key)?.Title ?? alias.Key;
             foreach ((string option, string text) in options)

@@ -35,9 +35,8 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
                 // Without a check, readability is tested by calling read once now and keeping its
                 // reason. Read then runs both here and again at Resolve.
                 _values[key] = (check ?? (() => read().reason), carry);
-                var (failure, _) = _values[key];
                 // A null note means the secret counts as readable.
-                string note = failure();
+                string note = _values[key].check();
                 _description.Secrets.Add(new SourceSecret
                 {
                     Key = key,

@@ -50,7 +50,7 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
         /// <summary>
         /// MigrationDns.Describe sets "dns". Otherwise it stays "unknown".
         /// </summary>
-        public string Kind { get; set; } = "unknown";
+        public string Kind { get; set; } = SourceValidationKinds.Unknown;
 
         /// <summary>The source's own wording for it, as it appears in the description.</summary>
         public string SourceName { get; set; } = string.Empty;
@@ -87,7 +87,7 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
     /// </summary>
     public class SourceOutput
     {
-        public string Kind { get; set; } = "Unknown";
+        public string Kind { get; set; } = SourceOutputKinds.Unknown;
 
         /// <summary>The source's own wording for its deployment, as it appears in the description.</summary>
         public string SourceName { get; set; } = string.Empty;
@@ -111,10 +111,7 @@ namespace Syvivel.Plugin.CertificateManagers.Migration
     /// </summary>
     public class SourceInstallation
     {
-        /// <summary>
-        /// Defaults to the same text as SourceInstallationKinds.Unknown.
-        /// </summary>
-        public string Kind { get; set; } = "Unknown";
+        public string Kind { get; set; } = SourceInstallationKinds.Unknown;
 
         /// <summary>The source's own wording for it, as it appears in the description.</summary>
         public string SourceName { get; set; } = string.Empty;

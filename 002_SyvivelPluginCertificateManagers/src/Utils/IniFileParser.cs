@@ -33,14 +33,14 @@ namespace Syvivel.Plugin.CertificateManagers.Utils
                         {
                             if (!string.IsNullOrEmpty(l) && l.Contains("="))
                             {
-                                var line = l.Split(['='], 2);
+                                var parts = l.Split(['='], 2);
                                 iniData.TryGetValue(categoryName, out var categoryItems);
                                 if (categoryItems == null)
                                 {
                                     categoryItems = new Dictionary<string, string>();
                                 }
 
-                                categoryItems[line[0].Trim()] = line[1].Trim();
+                                categoryItems[parts[0].Trim()] = parts[1].Trim();
                                 iniData[categoryName] = categoryItems;
                             }
                         }

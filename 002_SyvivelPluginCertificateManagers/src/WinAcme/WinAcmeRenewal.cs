@@ -112,7 +112,7 @@ namespace Syvivel.Plugin.CertificateManagers.WinAcme
                     // No cert name in the legacy form - backfill the first as 'main'.
                     list.Add(new HistoryResult
                     {
-                        Name = list.Count == 0 ? "main" : "legacy",
+                        Name = list.Count == 0 ? WinAcmeRenewal.MainOrderName : "legacy",
                         Thumbprint = tp,
                         ExpireDate = ExpireDate,
                         Success = Success
@@ -123,7 +123,7 @@ namespace Syvivel.Plugin.CertificateManagers.WinAcme
             {
                 list.Add(new HistoryResult
                 {
-                    Name = "main",
+                    Name = WinAcmeRenewal.MainOrderName,
                     ExpireDate = ExpireDate,
                     Success = Success,
                     ErrorMessages = ErrorMessages

@@ -89,14 +89,14 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                             continue;
                         }
 
-                        var loadedCert = parsed["_global"]["Le_Domain"].Trim('\'', ' ');
+                        var domain = parsed["_global"]["Le_Domain"].Trim('\'', ' ');
                         var basePath = Path.GetDirectoryName(conf.FullName);
                         if (basePath == null) continue;
 
                         var managedCert = new ManagedCertificate
                         {
-                            Id = ItemIdFor(loadedCert!, conf.Directory),
-                            Name = loadedCert,
+                            Id = ItemIdFor(domain, conf.Directory),
+                            Name = domain,
                             ItemType = ManagedCertificateType.SSL_ExternallyManaged,
                             SourceId = Definition.Id,
                             SourceName = Definition.Title + "-" + version
@@ -104,7 +104,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
 
                         managedCert.IsChanged = false;
 
-                        var certPath = new FileInfo(Path.Combine(basePath, loadedCert + ".cer"));
+                        var certPath = new FileInfo(Path.Combine(basePath, domain + ".cer"));
                         if (certPath.Exists)
                         {
                             PopulateManagedCertificateFromFile(_logger, managedCert, certPath);
@@ -596,17 +596,16 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
 
             public void Describe()
             {
-                var instance = Description;
-                instance.ProviderId = Definition.Id;
-                instance.ProviderTitle = Tool;
-                instance.ItemId = ItemIdFor(Domain, _entry.Folder);
-                instance.Name = Domain;
-                instance.RenewalId = _entry.Folder.Name;
-                instance.SourcePath = _entry.File.FullName;
-                instance.FileHash = _entry.Hash;
+                Description.ProviderId = Definition.Id;
+                Description.ProviderTitle = Tool;
+                Description.ItemId = ItemIdFor(Domain, _entry.Folder);
+                Description.Name = Domain;
+                Description.RenewalId = _entry.Folder.Name;
+                Description.SourcePath = _entry.File.FullName;
+                Description.FileHash = _entry.Hash;
 
-                instance.CaEndpoints = new List<string> { Server };
-                instance.Identifiers = new[] { Domain }
+                Description.CaEndpoints = new List<string> { Server };
+                Description.Identifiers = new[] { Domain }
                     .Concat((Get("Le_Alt") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     .Distinct().ToList();
 
@@ -618,56 +617,55 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                 // the monitored item carries the last renewal error read from acme.sh's log
                 if (_item?.LastRenewalStatus == RequestState.Error && !string.IsNullOrWhiteSpace(_item.RenewalFailureMessage))
                 {
-                    instance.LastRunErrors.Add(_item.RenewalFailureMessage);
+                    Description.LastRunErrors.Add(_item.RenewalFailureMessage);
                 }
 
                 ReadAccount(out var accountNote);
-                instance.AccountDescription = accountNote;
+                Description.AccountDescription = accountNote;
 
                 ReadCertificate(false, out var certificateNote);
-                instance.CurrentCertificateNote = certificateNote;
+                Description.CurrentCertificateNote = certificateNote;
             }
 
             private void DescribeRequest()
             {
-                var instance = Description;
                 var length = Get("Le_Keylength")
                              ?? (_entry.Folder.Name.EndsWith("_ecc", StringComparison.Ordinal) ? "ec-256" : "2048");
 
                 if (length.StartsWith("ec-", StringComparison.OrdinalIgnoreCase))
                 {
-                    instance.KeyType = "ec";
+                    Description.KeyType = "ec";
 
                     // acme.sh names the curve by its size
-                    instance.EcCurve = length[3..] switch { "256" => "secp256r1", "384" => "secp384r1", "521" => "secp521r1", var curve => curve };
+                    Description.EcCurve = length[3..] switch { "256" => "secp256r1", "384" => "secp384r1", "521" => "secp521r1", var curve => curve };
                 }
                 else
                 {
-                    instance.KeyType = "rsa";
-                    instance.RsaKeyBits = int.TryParse(length, out var bits) ? bits : 2048;
+                    Description.KeyType = "rsa";
+                    Description.RsaKeyBits = int.TryParse(length, out var bits) ? bits : 2048;
                 }
 
-                instance.ReusePrivateKey = Get("Le_ForceNewDomainKey") != "1";
-                instance.OcspMustStaple = Get("Le_OCSP_Staple") == "1";
-                instance.PreferredIssuer = Get("Le_Preferred_Chain");
-                instance.CertificateProfile = Get("Le_Certificate_Profile");
+                Description.ReusePrivateKey = Get("Le_ForceNewDomainKey") != "1";
+                Description.OcspMustStaple = Get("Le_OCSP_Staple") == "1";
+                Description.PreferredIssuer = Get("Le_Preferred_Chain");
+                Description.CertificateProfile = Get("Le_Certificate_Profile");
 
                 // "+(n)d" is a relative validity, which maps to the item's validity days;
                 // a fixed end date does not
                 if (Get("Le_Valid_To") is { } validTo)
                 {
-                    if (Regex.Match(validTo, @"^\+(\d+)d$") is { Success: true } relative) instance.ValidDays = int.Parse(relative.Groups[1].Value);
-                    else instance.UnmappedSettings.Add($"The requested validity end {validTo} is not migrated.");
+                    if (Regex.Match(validTo, @"^\+(\d+)d$") is { Success: true } relative) Description.ValidDays = int.Parse(relative.Groups[1].Value);
+                    else Description.UnmappedSettings.Add($"The requested validity end {validTo} is not migrated.");
                 }
 
-                if (int.TryParse(Get("Le_RenewalDays"), out var renewalDays) && renewalDays > 0) instance.RenewalDays = renewalDays;
+                if (int.TryParse(Get("Le_RenewalDays"), out var renewalDays) && renewalDays > 0) Description.RenewalDays = renewalDays;
 
                 // the alias modes point validation at another domain's zone, which is not migrated
                 foreach (var setting in new[] { "Le_ChallengeAlias", "Le_DomainAlias" })
                 {
                     if (Get(setting) is { } alias && alias.Split(',', StringSplitOptions.None).Any(v => v.Length > 0 && v != "no"))
                     {
-                        instance.Unrecognised.Add(new SourceUnrecognised
+                        Description.Unrecognised.Add(new SourceUnrecognised
                         {
                             Category = "Validation",
                             Description = $"{Tool} validates through DNS alias mode ({setting} {alias}), which is not migrated. Set up a challenge delegation on the item instead.",
@@ -707,26 +705,26 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                 switch (method)
                 {
                     case "no":
-                        validation.Kind = "http-selfhosting";
+                        validation.Kind = SourceValidationKinds.HttpSelfHosting;
                         validation.SourceName = "Standalone";
                         validation.Parameters["Port"] = Get("Le_HTTPPort") ?? "80";
                         break;
                     case "dns":
-                        validation.Kind = "manual";
+                        validation.Kind = SourceValidationKinds.Manual;
                         validation.SourceName = "Manual DNS";
                         break;
                     case "nginx":
                     case "apache":
-                        validation.Kind = "http-selfhosting";
+                        validation.Kind = SourceValidationKinds.HttpSelfHosting;
                         validation.Notes.Add($"{Tool} answered http-01 challenges through {method}'s own configuration. The http challenge server here needs port 80, which {method} holds, so change the migrated item to a challenge folder {method} serves at /.well-known/acme-challenge/, or to DNS validation, before cut over.");
                         break;
                     case "stateless":
                         // the web server answers from the account thumbprint, which has no equivalent here
-                        validation.Kind = "unknown";
+                        validation.Kind = SourceValidationKinds.Unknown;
                         validation.SourceName = "Stateless mode (the web server answers from the account thumbprint)";
                         break;
                     case "tls" or "alpn":
-                        validation.Kind = "tls-alpn";
+                        validation.Kind = SourceValidationKinds.TlsAlpn;
                         break;
                     case "dns_acmedns":
                         DescribeAcmeDns(scope, identifiers);
@@ -740,19 +738,19 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                         break;
                     case var _ when method.StartsWith("dns_", StringComparison.Ordinal):
                         if (MigrationCatalogue.GetAlias(MigrationCatalogue.AcmeShDnsAliases, method) is { } alias) DescribeDns(validation, alias);
-                        else validation.Kind = "dns";
+                        else validation.Kind = SourceValidationKinds.Dns;
                         break;
                     default:
                         // anything else is the webroot folder the challenge files were written to
                         if (method != "")
                         {
-                            validation.Kind = "http-filesystem";
+                            validation.Kind = SourceValidationKinds.HttpFileSystem;
                             validation.SourceName = "Webroot";
                             validation.Parameters["Path"] = method;
                         }
                         else
                         {
-                            validation.Kind = "unknown";
+                            validation.Kind = SourceValidationKinds.Unknown;
                             validation.SourceName = "none";
                         }
                         break;
@@ -820,7 +818,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
 
             private void DescribeNsUpdate(SourceValidation validation)
             {
-                validation.Kind = "dns";
+                validation.Kind = SourceValidationKinds.Dns;
                 validation.DnsProvider = "rfc2136";
                 validation.SourceName = MigrationCatalogue.GetDnsProvider("rfc2136")!.Title;
 
@@ -833,7 +831,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                 // name, algorithm and base64 secret all have to be read out of it
                 if (Saved("NSUPDATE_KEY").Value is not { } keyFile) return;
 
-                if (ReadKeyFile(keyFile).Item1 is { } key)
+                if (ReadKeyFile(keyFile).Match is { } key)
                 {
                     validation.Parameters["DDNSKeyName"] = key.Groups["name"].Value;
                     validation.Parameters["DDNSKeyType"] = key.Groups["algorithm"].Value.ToLowerInvariant();
@@ -845,7 +843,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                     false, null);
             }
 
-            private static (Match?, string?) ReadKeyFile(string path)
+            private static (Match? Match, string? Error) ReadKeyFile(string path)
             {
                 try
                 {
@@ -875,7 +873,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                         return index < rest.Length ? rest[index] : rest[^1];
                     }
 
-                    var validation = new SourceValidation { Kind = "dns", DnsProvider = "acme-dns", SourceName = "acme-dns", Identifiers = new() { identifier } };
+                    var validation = new SourceValidation { Kind = SourceValidationKinds.Dns, DnsProvider = "acme-dns", SourceName = "acme-dns", Identifiers = new() { identifier } };
                     if (baseUrl != null) validation.Parameters["api"] = baseUrl;
 
                     validation.SecretParameters["credentials_json"] = Secrets.Add(
@@ -900,7 +898,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
 
             private void DescribeOutputs()
             {
-                var output = new SourceOutput { Kind = "Files", SourceName = "Installed files" };
+                var output = new SourceOutput { Kind = SourceOutputKinds.Files, SourceName = "Installed files" };
 
                 // the paths --install-cert was given
                 foreach (var (file, path) in RealPaths(_entry))
@@ -930,21 +928,21 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
 
             private void DescribeInstallations()
             {
-                int installation = 0;
+                int index = 0;
 
                 if (Get("Le_ReloadCmd") is { } reloadCmd)
                 {
-                    AddCommand(installation++, "Reload command", reloadCmd, $"\"{reloadCmd}\" runs after each renewal, given CERT_PATH and the other paths as {Tool} does.", withPaths: true);
+                    AddCommand(index++, "Reload command", reloadCmd, $"\"{reloadCmd}\" runs after each renewal, given CERT_PATH and the other paths as {Tool} does.", withPaths: true);
                 }
 
                 if (Get("Le_RenewHook") is { } renewHook)
                 {
-                    AddCommand(installation++, "Renew hook", renewHook, "\"" + renewHook + "\" runs after each renewal.", withPaths: true);
+                    AddCommand(index++, "Renew hook", renewHook, "\"" + renewHook + "\" runs after each renewal.", withPaths: true);
                 }
 
                 if (Get("Le_PostHook") is { } postHook)
                 {
-                    AddCommand(installation++, "Post hook", postHook, "\"" + postHook + "\" runs after each renewal.", withPaths: false);
+                    AddCommand(index++, "Post hook", postHook, "\"" + postHook + "\" runs after each renewal.", withPaths: false);
                 }
 
                 if (Get("Le_PreHook") is { } preHook)
@@ -979,9 +977,9 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
             {
                 static string Literal(string value) => "'" + value.Replace("'", "''") + "'";
 
-                var installation = new SourceInstallation { Kind = "Script", SourceName = title };
-                installation.Settings["Script"] = command;
-                installation.Settings["Description"] = description;
+                var installation = new SourceInstallation { Kind = SourceInstallationKinds.Script, SourceName = title };
+                installation.Settings[SourceSettingNames.Script] = command;
+                installation.Settings[SourceSettingNames.Description] = description;
 
                 // --install-cert copies the files to the configured paths before running the
                 // reload command, so the environment variables those commands read are set for it
@@ -1002,7 +1000,7 @@ namespace Syvivel.Plugin.CertificateManagers.Providers.AcmeSh
                     installation.Notes.Add($"Paths {Tool} did not install the certificate to are given as copies this instance writes before the command runs ({string.Join(", ", paths.Where(f => !real.ContainsKey(f.Key)).Select(f => f.Value))}), as {Tool}'s own copies are no longer updated.");
                 }
 
-                installation.SecretSettings["ScriptWrapper"] = Secrets.Add($"{_entry.Folder.Name}:install{index}",
+                installation.SecretSettings[SourceSettingNames.ScriptWrapper] = Secrets.Add($"{_entry.Folder.Name}:install{index}",
                     "wrapper for " + command, false,
                     () => (MigrationScripts.WriteCommandTask(
                         MigrationScripts.WrapperPath(Definition.Id, _entry.Folder.Name, "install" + index, ".ps1"),

@@ -39,7 +39,7 @@ namespace Syvivel.Providers.Deployment.Core.Shared
 		/// <summary>The certificate, key and chains as a JSON document, with the PFX as base64 if one is given.</summary>
 		public string SecretJson(byte[] pfx = null)
 		{
-			var globalConfig = new JsonObject
+			var secret = new JsonObject
 			{
 				["certificate"] = CertPem,
 				["private_key"] = Pkcs8KeyPem(),
@@ -49,11 +49,11 @@ namespace Syvivel.Providers.Deployment.Core.Shared
 
 			if (pfx != null)
 			{
-				globalConfig["pfx"] = Convert.ToBase64String(pfx);
+				secret["pfx"] = Convert.ToBase64String(pfx);
 			}
 
 			// Relaxed escaping leaves characters such as '+' in the PEM and base64 text unescaped.
-			return globalConfig.ToJsonString(new JsonSerializerOptions
+			return secret.ToJsonString(new JsonSerializerOptions
 			{
 				Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
 			});
